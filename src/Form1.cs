@@ -216,10 +216,6 @@ namespace WindowsApplication1
                 // T_EMS_TBL by name or position.
                 SqlHelper.DataTableSqlBulkCopy(dt, "T_EMS_TBL");
 
-                // The configuration is unregistered only on success; a conversion error skips
-                // this, and the next click tries to register again.
-                RfcDestinationManager.UnregisterDestinationConfiguration(saprfcini); 
-
                 // DIV 2 runs after the bulk copy, so the procedure sees the rows that were just
                 // saved.
                 DataTable dt2 = SqlHelper.ExecuteDataTableSP("NEW_SP_upd_T_EMS_TBL_CUST", new SqlParameter("DIV", "2")
@@ -231,6 +227,12 @@ namespace WindowsApplication1
             {
 
                 MessageBox.Show("포멧이 잘못되었습니다.:" + ex.ToString());
+            }
+            finally
+            {
+                // The configuration is unregistered whatever happens, so the next click can
+                // register it again.
+                RfcDestinationManager.UnregisterDestinationConfiguration(saprfcini);
             }
 
 
