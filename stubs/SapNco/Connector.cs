@@ -249,7 +249,6 @@ namespace SAP.Middleware.Connector
         public void Append(IRfcStructure row)
         {
             Rows.Add(row);
-            CurrentIndex = Rows.Count - 1;
         }
 
         public IEnumerator<IRfcStructure> GetEnumerator()
