@@ -79,10 +79,11 @@ namespace SAP.Middleware.Connector
             if (!File.Exists(path))
                 return rows;
             string[] lines = File.ReadAllLines(path).Where(l => l != "").ToArray();
-            for (int i = 1; i < lines.Length; i++)
+            string[] names = lines.Length > 0 ? lines[0].Split('\t') : new string[0];
+            foreach (string line in lines.Skip(1))
             {
-                string[] names = lines[0].Split('\t'), cells = lines[i].Split('\t');
-                rows.Add(names.Select((n, j) => j).ToDictionary(j => names[j], j => j < cells.Length ? cells[j] : ""));
+                string[] cells = line.Split('\t');
+                rows.Add(Enumerable.Range(0, names.Length).ToDictionary(j => names[j], j => j < cells.Length ? cells[j] : ""));
             }
             return rows;
         }

@@ -332,22 +332,17 @@ namespace SqlServerStandIn
         {
             MemoryStream message = new MemoryStream();
             byte[] header = new byte[8];
+            type = 0;
             do
             {
                 if (!ReadFully(stream, header))
-                {
-                    type = 0;
                     return null;
-                }
                 byte[] body = new byte[(header[2] << 8 | header[3]) - 8];
                 if (!ReadFully(stream, body))
-                {
-                    type = 0;
                     return null;
-                }
                 message.Write(body, 0, body.Length);
+                type = header[0];
             } while ((header[1] & 1) == 0);
-            type = header[0];
             return message.ToArray();
         }
 
