@@ -46,21 +46,18 @@ namespace SAP.Middleware.Connector
         {
             if (registered == null)
                 throw new InvalidOperationException("No destination configuration is registered.");
-            RfcConfigParameters parameters = registered.GetParameters(name);
-            if (parameters == null)
+            if (registered.GetParameters(name) == null)
                 throw new ArgumentException("Destination " + name + " is not configured.");
-            return new RfcDestination(parameters);
+            return new RfcDestination();
         }
     }
 
     public class RfcDestination
     {
-        internal readonly RfcConfigParameters Parameters;
         public RfcRepository Repository { get; private set; }
 
-        internal RfcDestination(RfcConfigParameters parameters)
+        internal RfcDestination()
         {
-            Parameters = parameters;
             Repository = new RfcRepository();
         }
     }
