@@ -38,9 +38,15 @@ namespace WindowsApplication1
         {
             IDestinationConfiguration saprfcini = new MyBackendConfig();
             RfcDestinationManager.RegisterDestinationConfiguration(saprfcini);
-            prd = RfcDestinationManager.GetDestination("PA0_001");
-            Execute(prd);
-            RfcDestinationManager.UnregisterDestinationConfiguration(saprfcini);
+            try
+            {
+                prd = RfcDestinationManager.GetDestination("PA0_001");
+                Execute(prd);
+            }
+            finally
+            {
+                RfcDestinationManager.UnregisterDestinationConfiguration(saprfcini);
+            }
         }
 
         /// <summary>
@@ -75,9 +81,15 @@ namespace WindowsApplication1
         {
             IDestinationConfiguration saprfcini = new MyBackendConfig();
             RfcDestinationManager.RegisterDestinationConfiguration(saprfcini);
-            prd = RfcDestinationManager.GetDestination("PA0_000");
-            ExecuteProd(prd);
-            RfcDestinationManager.UnregisterDestinationConfiguration(saprfcini);
+            try
+            {
+                prd = RfcDestinationManager.GetDestination("PA0_000");
+                ExecuteProd(prd);
+            }
+            finally
+            {
+                RfcDestinationManager.UnregisterDestinationConfiguration(saprfcini);
+            }
         }
 
         /// <summary>
@@ -167,8 +179,8 @@ namespace WindowsApplication1
 
         private void button2_Click_1(object sender, EventArgs e)
         {
-            // DIV 1 returns the LIFNR, MATNR, SDATE and EDATE rows for the chosen customer; if no
-            // customer has been picked, SelectCUSTCODE is still the empty string.
+            // DIV 1 returns the LIFNR, MATNR, SDATE and EDATE rows for the chosen customer; with no
+            // customers in the combo box, SelectCUSTCODE is still the empty string.
             DataTable dt1 =  SqlHelper.ExecuteDataTableSP("NEW_SP_upd_T_EMS_TBL_CUST", new SqlParameter("DIV", "1")
                             , new SqlParameter("@CUST_CODE", SelectCUSTCODE));
 
@@ -177,17 +189,17 @@ namespace WindowsApplication1
 
             IDestinationConfiguration saprfcini = new MyBackendConfig();
             RfcDestinationManager.RegisterDestinationConfiguration(saprfcini);
-            prd = RfcDestinationManager.GetDestination("PA0_000");
-   
-            RfcRepository repo = prd.Repository;
-            IRfcFunction myFunc = repo.CreateFunction("ZRT_MB51_001");
-            RfcStructureMetadata testStructuremeta = prd.Repository.GetStructureMetadata("ZRT_MB51_001S");
-
-            IRfcTable it_esmsd0034 = myFunc.GetTable("T_DATA");
-            IRfcStructure varStructure = testStructuremeta.CreateStructure();
-
             try
             {
+                prd = RfcDestinationManager.GetDestination("PA0_000");
+   
+                RfcRepository repo = prd.Repository;
+                IRfcFunction myFunc = repo.CreateFunction("ZRT_MB51_001");
+                RfcStructureMetadata testStructuremeta = prd.Repository.GetStructureMetadata("ZRT_MB51_001S");
+
+                IRfcTable it_esmsd0034 = myFunc.GetTable("T_DATA");
+                IRfcStructure varStructure = testStructuremeta.CreateStructure();
+
                 // Every row is appended to the same T_DATA table and the function is invoked once
                 // per row, so the last call resends all rows before it; with no rows the function
                 // is never invoked.
@@ -253,6 +265,7 @@ namespace WindowsApplication1
                 cboCUST_CODE.DataSource = dt;
                 cboCUST_CODE.DisplayMember = "StName";
                 cboCUST_CODE.ValueMember = "StValue";
+                SelectCUSTCODE = cboCUST_CODE.SelectedValue.ToString();
             }
         }
 

@@ -19,9 +19,15 @@ namespace WindowsApplication1
         {
             IDestinationConfiguration saprfcini = new RfcDestinationConfig();
             RfcDestinationManager.RegisterDestinationConfiguration(saprfcini);
-            Prd = RfcDestinationManager.GetDestination(RfcDestinationConfig.DefaultDesName);
-            Repo = Prd.Repository;
-            RfcDestinationManager.UnregisterDestinationConfiguration(saprfcini);
+            try
+            {
+                Prd = RfcDestinationManager.GetDestination(RfcDestinationConfig.DefaultDesName);
+                Repo = Prd.Repository;
+            }
+            finally
+            {
+                RfcDestinationManager.UnregisterDestinationConfiguration(saprfcini);
+            }
         }
 
         /// <summary>

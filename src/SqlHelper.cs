@@ -170,11 +170,13 @@ namespace WindowsApplication1
         {
             // UseInternalTransaction wraps each batch in its own transaction; with the default
             // batch size the whole table is one batch, so a failure leaves no rows written.
-            SqlBulkCopy sqlBC = new SqlBulkCopy(connStr, SqlBulkCopyOptions.UseInternalTransaction);
-            sqlBC.DestinationTableName = tableName;
-            // Columns are mapped by ordinal unless mappings are added, so dt must match the
-            // destination column order.
-            sqlBC.WriteToServer(dt);
+            using (SqlBulkCopy sqlBC = new SqlBulkCopy(connStr, SqlBulkCopyOptions.UseInternalTransaction))
+            {
+                sqlBC.DestinationTableName = tableName;
+                // Columns are mapped by ordinal unless mappings are added, so dt must match the
+                // destination column order.
+                sqlBC.WriteToServer(dt);
+            }
         }
     }
 }

@@ -26,6 +26,7 @@ namespace WindowsApplication1.Tests
                 ComboBox combo = StandIns.Control<ComboBox>(form);
                 Assert.Equal(new[] { "Acme", "대한상사" }, combo.Items.Cast<object>().Select(combo.GetItemText));
                 Assert.Equal("C001", combo.SelectedValue);
+                Assert.Equal("C001", form.SelectCUSTCODE);
             }
         }
 

@@ -11,7 +11,8 @@ namespace WindowsApplication1.Tests
 {
     /// <summary>
     /// Points the program at the stand-ins: the SQL Server stand-in in this process with db/Web_SCM.sql,
-    /// and a new SAPDATA folder holding the given tables.
+    /// and a new SAPDATA folder holding the given tables. The pool holds one connection, so a helper that
+    /// keeps its connection open makes the next call time out.
     /// </summary>
     static class StandIns
     {
@@ -21,7 +22,7 @@ namespace WindowsApplication1.Tests
         {
             if (server == null)
                 server = new TdsServer(0, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../db/Web_SCM.sql"));
-            SqlHelper.connStr = "Data Source=tcp:127.0.0.1," + server.Port + ";Initial Catalog=Web_SCM;User ID=sa;Password=x";
+            SqlHelper.connStr = "Data Source=tcp:127.0.0.1," + server.Port + ";Initial Catalog=Web_SCM;User ID=sa;Password=x;Max Pool Size=1;Connect Timeout=5";
             foreach (string statement in new[] { "DELETE FROM T_CUST", "DELETE FROM T_EMS_CUST", "DELETE FROM T_EMS_TBL" }.Concat(statements))
                 SqlHelper.ExecuteNonQuery(statement);
         }
