@@ -184,9 +184,6 @@ namespace WindowsApplication1
             DataTable dt1 =  SqlHelper.ExecuteDataTableSP("NEW_SP_upd_T_EMS_TBL_CUST", new SqlParameter("DIV", "1")
                             , new SqlParameter("@CUST_CODE", SelectCUSTCODE));
 
-            // This count is one less than the number of rows returned and is never read.
-            int EXEC_CNT = dt1.Rows.Count - 1;
-
             IDestinationConfiguration saprfcini = new MyBackendConfig();
             RfcDestinationManager.RegisterDestinationConfiguration(saprfcini);
             try
@@ -198,7 +195,6 @@ namespace WindowsApplication1
                 RfcStructureMetadata testStructuremeta = prd.Repository.GetStructureMetadata("ZRT_MB51_001S");
 
                 IRfcTable it_esmsd0034 = myFunc.GetTable("T_DATA");
-                IRfcStructure varStructure = testStructuremeta.CreateStructure();
 
                 // Every row is appended to the same T_DATA table and the function is invoked once
                 // per row, so the last call resends all rows before it; with no rows the function
@@ -207,7 +203,7 @@ namespace WindowsApplication1
                 {
                     // Each row needs a new structure, because appending one instance more than
                     // once would leave the rows sharing the same fields.
-                    varStructure = testStructuremeta.CreateStructure();
+                    IRfcStructure varStructure = testStructuremeta.CreateStructure();
                     varStructure.SetValue("LIFNR", dt1.Rows[i]["LIFNR"].ToString());
                     varStructure.SetValue("MATNR", dt1.Rows[i]["MATNR"].ToString());
                     varStructure.SetValue("SDATE", dt1.Rows[i]["SDATE"].ToString());
@@ -230,7 +226,7 @@ namespace WindowsApplication1
 
                 // DIV 2 runs after the bulk copy, so the procedure sees the rows that were just
                 // saved.
-                DataTable dt2 = SqlHelper.ExecuteDataTableSP("NEW_SP_upd_T_EMS_TBL_CUST", new SqlParameter("DIV", "2")
+                SqlHelper.ExecuteDataTableSP("NEW_SP_upd_T_EMS_TBL_CUST", new SqlParameter("DIV", "2")
                    , new SqlParameter("@CUST_CODE", SelectCUSTCODE));
 
                 MessageBox.Show("SAP데이타 처리완료.");
