@@ -192,9 +192,9 @@ namespace WindowsApplication1
    
                 RfcRepository repo = prd.Repository;
                 IRfcFunction myFunc = repo.CreateFunction("ZRT_MB51_001");
-                RfcStructureMetadata testStructuremeta = prd.Repository.GetStructureMetadata("ZRT_MB51_001S");
+                RfcStructureMetadata rowMetadata = prd.Repository.GetStructureMetadata("ZRT_MB51_001S");
 
-                IRfcTable it_esmsd0034 = myFunc.GetTable("T_DATA");
+                IRfcTable tData = myFunc.GetTable("T_DATA");
 
                 // Every row is appended to the same T_DATA table and the function is invoked once
                 // per row, so the last call resends all rows before it; with no rows the function
@@ -203,20 +203,20 @@ namespace WindowsApplication1
                 {
                     // Each row needs a new structure, because appending one instance more than
                     // once would leave the rows sharing the same fields.
-                    IRfcStructure varStructure = testStructuremeta.CreateStructure();
+                    IRfcStructure varStructure = rowMetadata.CreateStructure();
                     varStructure.SetValue("LIFNR", dt1.Rows[i]["LIFNR"].ToString());
                     varStructure.SetValue("MATNR", dt1.Rows[i]["MATNR"].ToString());
                     varStructure.SetValue("SDATE", dt1.Rows[i]["SDATE"].ToString());
                     varStructure.SetValue("EDATE", dt1.Rows[i]["EDATE"].ToString());
-                    it_esmsd0034.Append(varStructure);
-                    myFunc.SetValue("T_DATA", it_esmsd0034);
+                    tData.Append(varStructure);
+                    myFunc.SetValue("T_DATA", tData);
                     myFunc.Invoke(prd);
                 }
 
                 // After the loop this reads T_DATA as the last call returned it, so only that
                 // call's result is shown and saved.
-                IRfcTable it_esmsd0027_1 = myFunc.GetTable("T_DATA");
-                dt = GetDataTableFromRFCTable(it_esmsd0027_1);
+                IRfcTable returnedTData = myFunc.GetTable("T_DATA");
+                dt = GetDataTableFromRFCTable(returnedTData);
 
                 dataGridView1.DataSource = dt;
 
