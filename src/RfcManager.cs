@@ -72,7 +72,7 @@ namespace WindowsApplication1
                             DataRow newrow = dt.NewRow();
                             foreach (string s in columnnames)
                             {
-                                newrow[s] = rfcTable.GetString(s).ToString();
+                                newrow[s] = rfcTable.GetString(s);
                             }
                             dt.Rows.Add(newrow);
                         }
